@@ -128,8 +128,7 @@ sealed class Desktop : Form
 				break;
 			}
 			host = Process.Start(start);
-			Process process = host;
-			process.OutputDataReceived += (sender, e) =>
+			host.OutputDataReceived += (sender, e) =>
 			{
 				if (string.IsNullOrEmpty(e.Data)) return;
 				// Output events arrive off the UI thread, so all control access is marshalled.
@@ -140,14 +139,14 @@ sealed class Desktop : Form
 					else if (origin == null && e.Data.StartsWith("Waiting", StringComparison.Ordinal)) status.Text = e.Data;
 				});
 			};
-			process.ErrorDataReceived += (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lastError = e.Data; };
-			process.BeginOutputReadLine();
-			process.BeginErrorReadLine();
+			host.ErrorDataReceived += (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lastError = e.Data; };
+			host.BeginOutputReadLine();
+			host.BeginErrorReadLine();
 			ThreadPool.QueueUserWorkItem(_ =>
 			{
-				process.WaitForExit();
-				if (process.ExitCode != 0) Post(() => ShowError(lastError ?? "The local host exited unexpectedly."));
-				process.Dispose();
+				host.WaitForExit();
+				if (host.ExitCode != 0) Post(() => ShowError(lastError ?? "The local host exited unexpectedly."));
+				host.Dispose();
 			});
 		}
 		catch (WebView2RuntimeNotFoundException)
